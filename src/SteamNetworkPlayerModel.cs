@@ -313,10 +313,13 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
 
             player.isWaitingOnInvite = false;
             player.lobby = _localPlayer.lobby;
-            // Remove before Add keeps a player out of both lists at once; for the local player
-            // Remove is a no-op, and Add places it again after it was skipped by the loop above.
+            // Remove before Add keeps a player out of both lists at once; the local player, skipped
+            // by the loop above, is still in _partyPlayers and is not added again.
             _otherPlayers.Remove(player);
-            _partyPlayers.Add(player);
+            if (!player.isMe)
+            {
+                _partyPlayers.Add(player);
+            }
         }
 
         // A member who does not own the lobby connects to the owner's server once; isClient stops
