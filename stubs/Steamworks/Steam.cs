@@ -192,7 +192,11 @@ namespace Steamworks
             return true;
         }
 
-        public static bool AcceptP2PSessionWithUser(CSteamID remote) => current.sessions.Add(remote) || true;
+        public static bool AcceptP2PSessionWithUser(CSteamID remote)
+        {
+            current.sessions.Add(remote);
+            return true;
+        }
 
         public static bool CloseP2PSessionWithUser(CSteamID remote)
         {
