@@ -180,10 +180,19 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
             return;
         }
         
-        // Data for some other lobby, such as a friend's, only refreshes the UI; only our own lobby
-        // goes through the full membership rebuild.
+        // Data for some other lobby, such as a friend's, only refreshes its players and the UI; only
+        // our own lobby goes through the full membership rebuild.
         if (_localPlayer.lobby == null || param.m_ulSteamIDLobby != _localPlayer.lobby.id.m_SteamID)
         {
+            // Setting the lobby again drops the settings its players cached before this data came.
+            foreach (var player in _otherPlayers)
+            {
+                if (player.lobby != null && player.lobby.id.m_SteamID == param.m_ulSteamIDLobby)
+                {
+                    player.lobby = player.lobby;
+                }
+            }
+
             HandlePlayersChanged();
             return;
         }
@@ -225,9 +234,8 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
             }
         }
 
-        // Always created private; CreatePartyConnection switches an existing lobby to the chosen
-        // type.
-        var createLobbyRequest = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypePrivate, configuration.maxPlayerCount);
+        // Created with the chosen type; CreatePartyConnection switches an existing lobby to it.
+        var createLobbyRequest = SteamMatchmaking.CreateLobby(_lobbyType, configuration.maxPlayerCount);
         _lobbyCreateRequest = new SteamAsyncRequest<LobbyCreated_t>();
         _lobbyCreateRequest.MakeRequest(createLobbyRequest, (callback, failure) =>
         {
@@ -716,8 +724,8 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
         {
             get
             {
-                // The cache is cleared only by the lobby setter, so lobby data that changes while
-                // the lobby id stays the same is not seen until the lobby is reassigned.
+                // The cache is cleared by the lobby setter, which HandleLobbyDataUpdated also calls
+                // when new data for the lobby comes.
                 if (_cachedConfiguration != null)
                 {
                     return _cachedConfiguration.Value;

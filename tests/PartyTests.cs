@@ -195,19 +195,22 @@ public class PartyTests
     [Fact]
     public void InviteResponse_AcceptJoinsTheInvitersLobby_DeclineDoesNothing()
     {
-        var alice = Host();
         var bob = new Game(BobId);
+        var alice = Host(DiscoveryPolicy.Private);
         var accept = false;
         INetworkPlayer inviter = null;
         bob.model.inviteRequestedEvent += player =>
         {
             inviter = player;
+            // Shown before the lobby's data has come.
+            _ = player.configuration;
             player.SendInviteResponse(accept);
         };
 
         Player(alice, "Bob").Invite();
         Frames(alice, bob);
         Assert.Equal("Alice", inviter.userName);
+        Assert.Equal(DiscoveryPolicy.Private, inviter.configuration.discoveryPolicy);
         Assert.Equal(new[] { "Bob" }, Party(bob));
 
         accept = true;
@@ -238,7 +241,7 @@ public class PartyTests
     [Fact]
     public void Join_FromTheOverlaysJoinRequest()
     {
-        var alice = Host(DiscoveryPolicy.Private);
+        var alice = Host();
         var bob = new Game(BobId);
 
         SteamStandIn.Post(BobId, new GameLobbyJoinRequested_t { m_steamIDLobby = LobbyOf(AliceId) });
@@ -358,6 +361,7 @@ public class PartyTests
     {
         Host();
         var bob = new Game(BobId);
+        bob.Frame();
         var lobby = LobbyOf(AliceId);
         SteamStandIn.LogIn(CarolId);
         SteamMatchmaking.JoinLobby(lobby);

@@ -93,6 +93,7 @@ namespace Steamworks
             var lobby = Lobbies.GetValueOrDefault(id);
             var response = lobby == null ? EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist
                 : lobby.members.Count >= lobby.maxMembers ? EChatRoomEnterResponse.k_EChatRoomEnterResponseFull
+                : lobby.type == ELobbyType.k_ELobbyTypePrivate && !lobby.invited.Contains(current.id) ? EChatRoomEnterResponse.k_EChatRoomEnterResponseNotAllowed
                 : EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
             if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
             {
@@ -141,10 +142,12 @@ namespace Steamworks
             return lobby != null;
         }
 
-        public static string GetLobbyData(CSteamID id, string key) => Lobbies.GetValueOrDefault(id)?.data.GetValueOrDefault(key) ?? "";
+        public static string GetLobbyData(CSteamID id, string key) => Lobbies.TryGetValue(id, out var lobby) && (lobby.members.Contains(current.id) || current.fetched.Contains(id)) ? lobby.data.GetValueOrDefault(key) ?? "" : "";
 
         public static bool RequestLobbyData(CSteamID id)
         {
+            var user = current;
+            user.queue.Add(() => user.fetched.Add(id));
             Queue(current, new LobbyDataUpdate_t { m_ulSteamIDLobby = id.m_SteamID, m_bSuccess = (byte) (Lobbies.ContainsKey(id) ? 1 : 0) });
             return true;
         }
@@ -161,6 +164,7 @@ namespace Steamworks
 
         public static bool InviteUserToLobby(CSteamID id, CSteamID invitee)
         {
+            Lobbies.GetValueOrDefault(id)?.invited.Add(invitee);
             Queue(Users[invitee], new LobbyInvite_t { m_ulSteamIDUser = current.id.m_SteamID, m_ulSteamIDLobby = id.m_SteamID });
             return true;
         }

@@ -25,6 +25,8 @@ namespace Steamworks
             // Users whose first packet has already sent this user a P2PSessionRequest_t.
             public readonly HashSet<CSteamID> requested = new HashSet<CSteamID>();
             public readonly List<(CSteamID from, byte[] data)> packets = new List<(CSteamID, byte[])>();
+            // Lobbies this user is not in whose data a RequestLobbyData has brought.
+            public readonly HashSet<CSteamID> fetched = new HashSet<CSteamID>();
         }
 
         internal class Lobby
@@ -33,6 +35,8 @@ namespace Steamworks
             public readonly List<CSteamID> members = new List<CSteamID>();
             public int maxMembers;
             public ELobbyType type;
+            // Only these users may join a private lobby.
+            public readonly HashSet<CSteamID> invited = new HashSet<CSteamID>();
             public readonly Dictionary<string, string> data = new Dictionary<string, string>();
         }
 

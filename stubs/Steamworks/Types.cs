@@ -58,6 +58,7 @@ namespace Steamworks
     {
         k_EChatRoomEnterResponseSuccess = 1,
         k_EChatRoomEnterResponseDoesntExist = 2,
+        k_EChatRoomEnterResponseNotAllowed = 3,
         k_EChatRoomEnterResponseFull = 4
     }
 
