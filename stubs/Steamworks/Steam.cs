@@ -148,7 +148,7 @@ namespace Steamworks
         {
             var user = current;
             user.queue.Add(() => user.fetched.Add(id));
-            Queue(current, new LobbyDataUpdate_t { m_ulSteamIDLobby = id.m_SteamID, m_bSuccess = (byte) (Lobbies.ContainsKey(id) ? 1 : 0) });
+            Queue(user, new LobbyDataUpdate_t { m_ulSteamIDLobby = id.m_SteamID, m_bSuccess = (byte) (Lobbies.ContainsKey(id) ? 1 : 0) });
             return true;
         }
 
