@@ -767,9 +767,9 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
                         songSelectionMode = (SongSelectionMode) songMod;
                     }
 
-                    if (_lobby.TryGetData(kGameplayServerControlSettingsKey, out var servQFString) && int.TryParse(servQFString, out var servQFInt))
+                    if (_lobby.TryGetData(kGameplayServerControlSettingsKey, out var servControlString) && int.TryParse(servControlString, out var servControl))
                     {
-                        gameplayServerControlSettings = (GameplayServerControlSettings) servQFInt;
+                        gameplayServerControlSettings = (GameplayServerControlSettings) servControl;
                     }
                 }
 
