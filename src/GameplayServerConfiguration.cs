@@ -1,6 +1,6 @@
 using System.Globalization;
 
-public enum DiscoveryPolicy
+public enum DiscoveryPolicy : byte
 {
     Private,
     Public

@@ -692,9 +692,9 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
                     {
                         if (int.TryParse(difficultiesString, out var parsedDifficulties))
                         {
-                            // The value is narrowed to a byte before the enum cast, so a number
-                            // above 255 wraps, e.g. 257 becomes 1.
-                            difficulties = (BeatmapDifficultyMask) (byte) parsedDifficulties;
+                            // The mask is a byte, so a number above 255 wraps, e.g. 257 becomes
+                            // 1.
+                            difficulties = (BeatmapDifficultyMask) parsedDifficulties;
                         }
                     }
                     
@@ -702,8 +702,8 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
                     {
                         if (int.TryParse(modifiersString, out var parsedModifiers))
                         {
-                            // Narrowed to ushort the same way, so 65537 reads as 1.
-                            modifiers = (GameplayModifierMask) (ushort) parsedModifiers;
+                            // The mask is a ushort and wraps the same way, so 65537 reads as 1.
+                            modifiers = (GameplayModifierMask) parsedModifiers;
                         }
                     }
 
@@ -749,7 +749,7 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
 
                     if (_lobby.TryGetData(kDiscoveryPolicyKey, out var discPolString) && int.TryParse(discPolString, out var discPol))
                     {
-                        discoveryPolicy = (DiscoveryPolicy) (byte) discPol;
+                        discoveryPolicy = (DiscoveryPolicy) discPol;
                     }
 
                     if (_lobby.TryGetData(kInvitePolicyKey, out var invPolString) && int.TryParse(invPolString, out var invPol))
