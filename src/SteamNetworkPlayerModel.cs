@@ -692,8 +692,7 @@ public class SteamNetworkPlayerModel : PlatformNetworkPlayerModel, INetworkPlaye
                     {
                         if (int.TryParse(difficultiesString, out var parsedDifficulties))
                         {
-                            // The mask is a byte, so a number above 255 wraps, e.g. 257 becomes
-                            // 1.
+                            // The mask is a byte, so a number above 255 wraps: 257 becomes 1.
                             difficulties = (BeatmapDifficultyMask) parsedDifficulties;
                         }
                     }
